@@ -90,12 +90,11 @@ namespace Torritix.Genoa.Agent.Plugin.RestAgentDataHandler
                 return;
             }
 
-            // Any other data is wrapped with a fixed event id and plugin id. EventData is set by
-            // an "as string" cast, so non-string data that passed the null check above is wrapped
-            // with a null EventData.
+            // Any other data is wrapped with a fixed event id and plugin id. Non-string data, such
+            // as a list of strings or an event data object, is set as EventData in its JSON form.
             Handle(new AgentData
             {
-                DataType = dataType, EventData = data as string, EventId = 1000000, PluginId = "8799", EventTime = DateTime.Now
+                DataType = dataType, EventData = data as string ?? JsonConvert.SerializeObject(data), EventId = 1000000, PluginId = "8799", EventTime = DateTime.Now
             });
         }
 
@@ -107,13 +106,12 @@ namespace Torritix.Genoa.Agent.Plugin.RestAgentDataHandler
         public void HandleRawData(object data)
         {
             ValidationUtils.ThrowIfArgumentNull(data, nameof(data));
-            // Only string and byte[] are queued. Any other non-null object falls through both
-            // branches and is dropped without being logged or queued.
-            if (data is string)
+            // byte[] is queued as it is. Anything else is queued as a JSON array of strings.
+            if (!(data is byte[]))
             {
                 // A string payload is sent as a one-element JSON array, so "abc" is posted as
-                // ["abc"].
-                var listRawData = new List<string> { data as string };
+                // ["abc"]. A list of strings is sent as it is, and any other object as its JSON form.
+                var listRawData = data as List<string> ?? new List<string> { data as string ?? JsonConvert.SerializeObject(data) };
                 Log?.Debug("The data is :: {0}", JsonConvert.SerializeObject(listRawData));
                 // _restManager is assigned only in OnPluginStarting. Calling this before startup,
                 // or after startup failed to find a rest manager, dereferences null.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using Newtonsoft.Json.Linq;
 using RestSharp;
@@ -47,6 +48,15 @@ namespace Torritix.Genoa.Agent.Plugin.RestAgentDataHandler.Tests
         }
 
         [Fact]
+        public void NonStringTypedDataKeepsItsPayloadAsJson()
+        {
+            StartPlugin().Handle(new List<string> { "disk full", "cpu hot" }, AgentDataType.Alert);
+
+            var payload = JObject.Parse((string)Assert.Single(_restManager.Requests).Payload);
+            Assert.Equal("[\"disk full\",\"cpu hot\"]", (string)payload["AgentData"][0]["EventData"]);
+        }
+
+        [Fact]
         public void AgentDataOfAnotherTypeIsQueuedWithEmptyEventId()
         {
             StartPlugin().Handle(new AgentData { DataType = AgentDataType.RawJsonData, EventData = "x" });
@@ -62,7 +72,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestAgentDataHandler.Tests
 
             plugin.Handle("{\"a\":1}", AgentDataType.RawJsonData);
             plugin.Handle(bytes, AgentDataType.RawBinaryData);
-            plugin.HandleRawData(42);
+            plugin.Handle(new List<string> { "a", "b" }, AgentDataType.RawJsonData);
 
             Assert.Collection(_restManager.Requests,
                 request =>
@@ -76,7 +86,8 @@ namespace Torritix.Genoa.Agent.Plugin.RestAgentDataHandler.Tests
                     Assert.Equal(RawBinaryEventId, request.EventId);
                     Assert.Equal(Method.POST, request.RestMethod);
                     Assert.Same(bytes, request.Payload);
-                });
+                },
+                request => Assert.Equal("[\"a\",\"b\"]", request.Payload));
         }
 
         [Fact]

@@ -21,8 +21,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestAgentDataHandler
     /// A Data Handler plugin that will receive AgentData and transform it according to a request from the
     /// Genoa ManagementController suitable for uploading to Genoa Service
     /// </summary>
-    [PluginAttribute(@"{B84080C4-818B-40C3-8B82-00081431DFD4}",
-        "Rest Agent Data Handler Plugin", Version = "1.0")]
+    [PluginAttribute(PluginId, PluginName, Version = PluginVersion)]
     [PluginRequires(Id = "{6D5932FF-4BB6-47E7-B486-D233E7991ABC}", Version = "1.0")]
     public class RestAgentDataHandlerPlugin : BaseAgentPlugin, IAgentDataHandler
     {

@@ -121,7 +121,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestAgentDataHandler
                     Payload = JsonConvert.SerializeObject(listRawData)
                 });
             }
-            else if (data is byte[])
+            else
             {
                 // The byte array is base64-encoded only for the log message. The queued payload is
                 // the byte array itself.
@@ -195,7 +195,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestAgentDataHandler
 
                 pluginInfo.PluginDescription = Resources.Resources.PluginDescriptionRestAgentDataHandler;
                 pluginInfo.PluginApiVersion = PluginVersion;
-                pluginInfo.PluginState = GetManagerStateString((_managerState ));
+                pluginInfo.PluginState = GetManagerStateString(_managerState);
                 // PluginEnabled and PoliciesEnforced are always reported as true, whatever the
                 // manager state is.
                 pluginInfo.PluginEnabled = true;
@@ -210,7 +210,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestAgentDataHandler
         /// </summary>
         private static string GetManagerStateString(ManagerState state)
         {
-            switch (state )
+            switch (state)
             {
                 case ManagerState.Active:
                     return Resources.Resources.ManagerStateActive;
@@ -263,7 +263,7 @@ namespace Torritix.Genoa.Agent.Plugin.RestAgentDataHandler
 
             if (_restManager == null)
             {
-                Log?.Error($"OnPluginStarting - Missing RestManager");
+                Log?.Error("OnPluginStarting - Missing RestManager");
                 // The plugin stays loaded without a rest manager, so Handle and HandleRawData will
                 // fail if they are called in this state.
                 SetManagerState(ManagerState.NoRestManager);
